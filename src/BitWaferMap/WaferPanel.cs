@@ -58,7 +58,7 @@ namespace BitWaferMap
         private int _offsetX, _offsetY;
         private volatile bool _isDirty;
         private bool _isInitialized;
-        private readonly int[] _statusLut = new int[7];
+        private readonly int[] _statusLut = new int[10];
 
         private Matrix _viewMatrix = Matrix.Identity;
         private volatile bool _needsRender;
@@ -82,6 +82,10 @@ namespace BitWaferMap
             // the panel alive.
             Unloaded += (s, e) => CompositionTarget.Rendering -= _renderHandler;
             RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
+            // Index 0 is NONE and index k the k-th flag (GOOD 1, BAD 2, EMPTY 3, ...), in the
+            // colours the library names for each status.
+            for (int i = 0; i < _statusLut.Length; i++)
+                _statusLut[i] = ToArgb(FastWaferPanelColors.Colors[(i == 0 ? DieStatus.NONE : (DieStatus)(1 << (i - 1))).ToString()]);
         }
 
         /// <summary>
@@ -157,6 +161,17 @@ namespace BitWaferMap
 
         private void WriteDieToBuffer(int x, int y, DieStatus status)
         {
+            int left = (x + _offsetX) * _diePixelSize;
+            int top = (y + _offsetY) * _diePixelSize;
+            // A cell outside the built bitmap is skipped.
+            if (left < 0 || top < 0 || left + _diePixelSize > _width || top + _diePixelSize > _height)
+                return;
+
+            // The lowest set flag picks the colour; NONE takes entry 0.
+            int s = (int)status;
+            int argb = _statusLut[s == 0 ? 0 : System.Numerics.BitOperations.TrailingZeroCount(s) + 1];
+            for (int row = top; row < top + _diePixelSize; row++)
+                Array.Fill(_pixelBuffer, argb, row * _width + left, _diePixelSize);
         }
 
         private void OnRendering(object sender, EventArgs e)
@@ -352,7 +367,7 @@ namespace BitWaferMap
             double scale = Math.Min(panel.Width / wafer.Width, panel.Height / wafer.Height) * 0.95;
             // The view is rebuilt from identity, so any earlier pan and zoom is dropped.
             _viewMatrix = Matrix.Identity;
-            _viewMatrix.ScaleAtPrepend(scale, scale, panel.Width/2, panel.Height/2);
+            _viewMatrix.Scale(scale, scale);
             _viewMatrix.Translate(-wafer.X * scale + panel.Width/2 - (wafer.Width*scale)/2, -wafer.Y * scale + panel.Height/2 - (wafer.Height*scale)/2);
             _needsRender = true;
         }
