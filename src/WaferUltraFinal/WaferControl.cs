@@ -61,10 +61,10 @@ namespace WaferUltraFinal
                 _overlayVisual
             };
 
-            // Buffer building needs a nonzero ActualWidth, so a redraw on load and on resize picks
-            // up a layout that was not ready before.
-            Loaded += (_, __) => RenderAll();
-            SizeChanged += (_, __) => RenderAll();
+            // Buffer building needs a nonzero ActualWidth, so the buffer is built on load and on
+            // resize, once layout has given the control a width.
+            Loaded += (_, __) => RebuildBuffer();
+            SizeChanged += (_, __) => RebuildBuffer();
 
             // Does nothing when Dies is null, so the current selection stays as it is.
             SelectAllCommand = new RelayCommand(() =>
@@ -194,23 +194,16 @@ namespace WaferUltraFinal
             double offsetX = 150;  // 300/2
             double offsetY = 150;
 
-            // The dies are drawn into _bmpVisual's own content, not into _waferBmp. The RenderAll
-            // at the end of this block replaces that content through RenderWafer.
-            using (DrawingContext dc = _bmpVisual.RenderOpen())
+            // The background, the dies and the grid are drawn into a visual that is then rendered
+            // into _waferBmp; RenderWafer draws that bitmap with the current zoom and pan.
+            DrawingVisual waferVisual = new DrawingVisual();
+            using (DrawingContext dc = waferVisual.RenderOpen())
             {
-                dc.PushClip(new RectangleGeometry(new Rect(0, 0, ActualWidth, ActualHeight)));
-
                 SolidColorBrush bg = new SolidColorBrush(Color.FromArgb(10, 0, 0, 0));
                 bg.Freeze();
 
                 dc.DrawRectangle(bg, null,
                     new Rect(0, 0, BmpSize, BmpSize));
-
-                Matrix m;
-                m = Matrix.Identity;
-                m.Scale(0.5, 0.5);
-                m.Translate(ActualWidth/4 , ActualHeight/2);
-                dc.PushTransform(new MatrixTransform(m));
 
                 foreach (var die in Dies)
                 {
@@ -221,22 +214,24 @@ namespace WaferUltraFinal
                         b.Freeze();
 
                     // Each cell is 0.5 smaller than DieSize so a thin gap shows between
-                    // neighbouring dies. With DieSize 6 a die at (2, -1) covers x 12 to 17.5 and y
-                    // -6 to -0.5.
+                    // neighbouring dies. With DieSize 6 a die at (2, -1) covers x 162 to 167.5 and
+                    // y 144 to 149.5.
                     dc.DrawRectangle(b, null,
                         new Rect(
-                            die.X * DieSize,
-                            die.Y * DieSize,
+                            offsetX + die.X * DieSize,
+                            offsetY + die.Y * DieSize,
                             DieSize - 0.5,
                             DieSize - 0.5));
                 }
 
-                dc.Pop();
-                // Each rebuild resets zoom and pan to fit, so a change to any die also discards
-                // the user's current view.
-                ZoomToFit();
-                RenderAll();
+                DrawGrid(dc, offsetX, offsetY);
             }
+            _waferBmp.Render(waferVisual);
+
+            // Each rebuild resets zoom and pan to fit, so a change to any die also discards
+            // the user's current view.
+            ZoomToFit();
+            RenderAll();
         }
 
         #region 渲染
