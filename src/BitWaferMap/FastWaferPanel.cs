@@ -98,7 +98,7 @@ public class FastWaferPanel : FrameworkElement
 
     private void OnColorsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-        InvalidateVisual();
+        RequestRender();
     }
 
     /// <summary>
@@ -379,8 +379,8 @@ public class FastWaferPanel : FrameworkElement
         if (e.NewValue is DieColorMap newCollection)
             newCollection.CollectionChanged += panel.OnColorsCollectionChanged;
 
-        // ⚠ 关键！！！强制重绘
-        panel.InvalidateVisual();
+        // 重绘晶圆和图例：它们画在各自的 DrawingVisual 里，InvalidateVisual 不会重画它们
+        panel.RequestRender();
     }
 
     public static readonly DependencyProperty SelectedDiesProperty =
