@@ -296,9 +296,9 @@ namespace BitWaferMap
             e.Handled = true;
             double zoom = e.Delta > 0 ? 1.15 : 0.85;
             Point p = e.GetPosition(this);
-            // Each wheel notch scales by 1.15 or 0.85, so one notch in and then one out leaves
-            // 0.9775, not the original scale.
-            _viewMatrix.ScaleAtPrepend(zoom, zoom, p.X, p.Y);
+            // Each wheel notch scales by 1.15 or 0.85 about the screen point under the cursor, so
+            // one notch in and then one out leaves 0.9775, not the original scale.
+            _viewMatrix.ScaleAt(zoom, zoom, p.X, p.Y);
             _needsRender = true;
         }
 
