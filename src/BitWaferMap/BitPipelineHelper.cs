@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.MemoryMappedFiles;
@@ -229,13 +230,14 @@ namespace BitWaferMap
                 // the current thread's dispatcher.
                 StartRenderTimer(context);
             }
-            else if (!context.IsConnected)
+            else
             {
-                // 连接失败，清理上下文
+                // 连接失败或已取消，清理上下文
+                // A map that was opened while a stop was under way is released here too.
                 CleanupContext(context);
-                // Only the failed-connection path removes the entry here; after a cancellation the
-                // entry has normally been removed by the caller already.
-                _contexts.TryRemove(context.ImageViewer, out _);
+                // Only this context's own entry is removed; a newer DoBitPipe for the same viewer
+                // keeps its entry.
+                _contexts.TryRemove(new KeyValuePair<ImageViewer, PipelineContext>(context.ImageViewer, context));
             }
         }
 
@@ -456,8 +458,9 @@ namespace BitWaferMap
 
             // 清理旧资源
             context.Accessor?.Dispose();
-            // The context, its CancellationTokenSource and its timer are reused; the reconnect
-            // loop sets a new Mmf and Accessor and then starts another render timer.
+            // The context and its CancellationTokenSource are reused; the old timer is stopped,
+            // and the reconnect loop sets a new Mmf and Accessor and then starts another one.
+            context.RenderTimer?.Stop();
             context.Mmf?.Dispose();
             context.Accessor = null;
             context.Mmf = null;

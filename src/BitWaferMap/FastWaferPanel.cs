@@ -77,7 +77,10 @@ public class FastWaferPanel : FrameworkElement
         // ToolTip object from the mouse handlers instead.
         Loaded += (s, e) => ToolTip = null;
 
-        CompositionTarget.Rendering += OnRendering;
+        // Rendering is a static event, so the panel takes part in it only while it is loaded;
+        // otherwise the event would keep a removed panel alive and rendering every frame.
+        Loaded += (s, e) => CompositionTarget.Rendering += OnRendering;
+        Unloaded += (s, e) => CompositionTarget.Rendering -= OnRendering;
         RequestRender();
 
         MouseWheel += FastWaferPanel_MouseWheel;
@@ -619,10 +622,11 @@ public class FastWaferPanel : FrameworkElement
         public List<IDieInfo> Dies;
         public HashSet<IDieInfo> Selected;
         public double DisplayScale;
+        public DieColorMap DieColors;
     }
 
     // 颜色字典
-    private static readonly Dictionary<string, FormattedText> _textCache = new();
+    private static readonly Dictionary<(string, double), FormattedText> _textCache = new();
     private static readonly Pen _cachedBorderPen = new(Brushes.DarkSlateBlue, 5);
     private static Pen? _cachedSelectPen;
     private static Pen? _cachedDashPen;
@@ -707,14 +711,16 @@ public class FastWaferPanel : FrameworkElement
                 {
                     System.Windows.Media.Brush brush;
 
+                    // A colour map, when set, takes the place of the built-in colours, as in
+                    // RenderWafer and the legend.
                     switch (p.StatisticsModel)
                     {
                         case 1:
-                            brush = BinColorExtensions.ToBrush(die.BinCode);
+                            brush = p.DieColors?.Resolve(die.BinCode) ?? BinColorExtensions.ToBrush(die.BinCode);
                             break;
 
                         case 2:
-                            brush = BinColorExtensions.ToBrush(($"{die.Status}"));
+                            brush = p.DieColors?.Resolve(die.Status) ?? BinColorExtensions.ToBrush(($"{die.Status}"));
                             break;
 
                         default:
@@ -801,6 +807,9 @@ public class FastWaferPanel : FrameworkElement
         if (Dies == null || !Dies.Any()) return;
 
         IsDrawing = true;
+        // Each request is numbered, so a task that finishes after a newer one has started is
+        // dropped.
+        int generation = ++_renderGeneration;
 
         var param = new RenderParams
         {
@@ -814,8 +823,15 @@ public class FastWaferPanel : FrameworkElement
             StatisticsModel = StatisticsModel,
             Dies = Dies.ToList(),
             Selected = new HashSet<IDieInfo>(_selected),
-            DisplayScale = DisplayScale
+            DisplayScale = DisplayScale,
+            DieColors = DieColors != null && DieColors.Count > 0 ? DieColors : null
         };
+
+        // The map's brushes are read on the pool thread, so they are frozen here first, as
+        // RenderWafer freezes them.
+        if (param.DieColors != null)
+            foreach (var entry in param.DieColors)
+                if (entry.Brush != null && entry.Brush.CanFreeze) entry.Brush.Freeze();
 
         var screenW = Math.Min(param.DieWidth, param.DieHeight) * param.Scale;
 
@@ -832,38 +848,45 @@ public class FastWaferPanel : FrameworkElement
 
                 if (wb == null)
                 {
+                    // Before layout there is nothing to draw, but the flag is still released.
+                    Dispatcher.Invoke(() => { if (generation == _renderGeneration) IsDrawing = false; });
                     return;
                 }
 
                 // The bitmap is handed back through Dispatcher.Invoke, so the wafer visual and
-                // _cachedBitmap are changed only on the UI thread.
+                // _cachedBitmap are changed only on the UI thread. A bitmap that a newer request
+                // has overtaken is dropped, so it never replaces a newer view.
                 Dispatcher.Invoke(() =>
                 {
-                    UpdateVisualWithBitmap(wb);
+                    if (generation != _renderGeneration) return;
+                    UpdateVisualWithBitmap(wb, param.Offset);
                     IsDrawing = false;
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Dispatcher.Invoke(() => IsDrawing = false);
+                System.Diagnostics.Debug.WriteLine($"[FastWaferPanel] Render error: {ex.Message}");
+                Dispatcher.Invoke(() => { if (generation == _renderGeneration) IsDrawing = false; });
             }
         });
     }
 
-    private void UpdateVisualWithBitmap(WriteableBitmap bitmap)
+    private void UpdateVisualWithBitmap(WriteableBitmap bitmap, Point renderOffset)
     {
         _cachedBitmap = bitmap;
-        // The offset used for this bitmap is stored, so panning in flash mode can shift the cached
-        // image by the difference until the next full render.
-        _renderOffset = Offset;
+        // The offset the bitmap was rendered at is stored, so panning in flash mode can shift the
+        // cached image by the difference until the next full render; a pan made while it was
+        // rendering is applied the same way.
+        _renderOffset = renderOffset;
 
         using (var dc = _waferVisual.RenderOpen())
         {
-            dc.DrawImage(bitmap, new Rect(0, 0, ActualWidth, ActualHeight));
+            dc.DrawImage(bitmap, new Rect(Offset.X - renderOffset.X, Offset.Y - renderOffset.Y, ActualWidth, ActualHeight));
         }
     }
 
     private bool IsDrawing = false;
+    private int _renderGeneration;
 
     private void RenderWafer()
     {
@@ -991,15 +1014,16 @@ public class FastWaferPanel : FrameworkElement
 
                 if (drawText)
                 {
-                    // Cached text is keyed by the full string and held in a static dictionary, so
-                    // it is shared by all panels and grows with every distinct die text.
+                    // Cached text is keyed by the full string and its font size and held in a
+                    // static dictionary, so it is shared by all panels and grows with every
+                    // distinct die text.
                     var dieText = $"[{die.X},{die.Y}]\r{die.BinCode}\r{die.Status}\r{die}";
-                    if (!_textCache.TryGetValue(dieText, out var ft))
+                    if (!_textCache.TryGetValue((dieText, fontSize), out var ft))
                     {
                         ft = new FormattedText(dieText, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                             new Typeface("Consolas"), fontSize, SystemColors.ControlTextBrush,
                             VisualTreeHelper.GetDpi(this).PixelsPerDip);
-                        _textCache[dieText] = ft;
+                        _textCache[(dieText, fontSize)] = ft;
                     }
 
                     dc.DrawText(ft, new Point(r.X, r.Y));

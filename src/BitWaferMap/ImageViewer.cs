@@ -107,8 +107,12 @@ namespace BitWaferMap
             this.MouseUp += OnMouseUp;
             this.ContextMenu = BuildMenu();
             // Every resize refits the image, so any zoom or pan the user made is lost when the
-            // control changes size.
-            this.SizeChanged += (_, _) => { if (_bitmap != null) FitToWindow(); };
+            // control changes size. A shown histogram is drawn again at the new corner.
+            this.SizeChanged += (_, _) =>
+            {
+                if (_bitmap != null) FitToWindow();
+                if (_histogramVisible) DrawHistogram(_histogramBins, _histogramLow, _histogramHigh);
+            };
         }
 
         private ContextMenu BuildMenu()
@@ -134,6 +138,8 @@ namespace BitWaferMap
         public void SetImage(BitmapSource bmp)
         {
             _bitmap = bmp;
+            // FitToWindow draws nothing without a bitmap, so a null one clears the view here.
+            if (_bitmap == null) RedrawAll();
             FitToWindow();
         }
 
@@ -326,6 +332,8 @@ namespace BitWaferMap
 
         private void DrawRect(DrawingContext dc, Rect imgRect, Brush brush)
         {
+            // An empty rectangle, such as a RectMat with a negative size, has no area to draw.
+            if (imgRect.IsEmpty) return;
             var topLeft = ImageToScreen(imgRect.TopLeft);
             var bottomRight = ImageToScreen(imgRect.BottomRight);
             dc.DrawRectangle(null, new Pen(brush, 1), new Rect(topLeft, bottomRight));
@@ -368,6 +376,8 @@ namespace BitWaferMap
                 _isCtrlDrawing = true;
                 _roiStart = ScreenToImage(e.GetPosition(this));
                 _roiEnd = _roiStart;
+                // Captured so the release is seen even outside the control.
+                CaptureMouse();
             }
             else if (e.MiddleButton == MouseButtonState.Pressed)
             {
@@ -435,6 +445,7 @@ namespace BitWaferMap
             if (_isCtrlDrawing)
             {
                 _isCtrlDrawing = false;
+                ReleaseMouseCapture();
                 var rect = new Rect(_roiStart, _roiEnd);
                 // A drag under 2 image pixels in both directions counts as a click and adds a
                 // cross marker at that point. Anything larger becomes a region through the

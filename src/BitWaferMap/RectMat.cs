@@ -84,9 +84,12 @@ namespace BitWaferMap
 
         public static implicit operator Rect(RectMat rect)
         {
-            // A null RectMat converts to a zero-sized Rect at the origin.
+            // A null RectMat converts to a zero-sized Rect at the origin, and an empty one, with a
+            // negative width or height, to Rect.Empty.
             if (rect == null)
                 return new Rect();
+            if (rect.IsEmpty)
+                return Rect.Empty;
             return new Rect(rect.X, rect.Y, rect.Width, rect.Height);
         }
 
@@ -101,7 +104,9 @@ namespace BitWaferMap
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            return $"RectMat: X={X:F2}, Y={Y:F2}, W={Width:F2}, H={Height:F2}";
+            // Without a format the numbers keep two decimals.
+            format ??= "F2";
+            return $"RectMat: X={X.ToString(format, formatProvider)}, Y={Y.ToString(format, formatProvider)}, W={Width.ToString(format, formatProvider)}, H={Height.ToString(format, formatProvider)}";
         }
 
         public override string ToString()

@@ -77,9 +77,9 @@ namespace BitWaferMap
         public WaferPanel()
         {
             _renderHandler = OnRendering;
-            CompositionTarget.Rendering += _renderHandler;
-            // Rendering is a static event. Removing the handler on Unloaded stops it from keeping
-            // the panel alive.
+            // Rendering is a static event. It is joined on every Loaded and left on Unloaded, so it
+            // never keeps the panel alive and drawing starts again when the panel is shown again.
+            Loaded += (s, e) => CompositionTarget.Rendering += _renderHandler;
             Unloaded += (s, e) => CompositionTarget.Rendering -= _renderHandler;
             RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
             // Index 0 is NONE and index k the k-th flag (GOOD 1, BAD 2, EMPTY 3, ...), in the
@@ -324,14 +324,15 @@ namespace BitWaferMap
 
             // Each box selection replaces the previous one instead of adding to it.
             _selectedSet.Clear();
-            foreach (var die in Dies.Cast<IDieInfo>())
+            // With Dies set to null the old bitmap stays on screen, and the box selects nothing.
+            foreach (var die in Dies?.Cast<IDieInfo>() ?? Enumerable.Empty<IDieInfo>())
             {
                 // This is the cell's center in bitmap pixels. The rectangle built from it is the
                 // cell itself, so any overlap with the box selects the die, not just a covered
                 // center. With size 10 and X + offset 2, the cell spans 20 to 30.
                 double cx = (die.X + _offsetX) * _diePixelSize + _diePixelSize / 2.0;
                 double cy = (die.Y + _offsetY) * _diePixelSize + _diePixelSize / 2.0;
-                if (new Rect(cx - _diePixelSize/2, cy - _diePixelSize/2, _diePixelSize, _diePixelSize).IntersectsWith(wafer))
+                if (new Rect(cx - _diePixelSize/2.0, cy - _diePixelSize/2.0, _diePixelSize, _diePixelSize).IntersectsWith(wafer))
                     _selectedSet.Add(die);
             }
             OnSelectedDiesChanged(this, _selectedSet.ToList());
