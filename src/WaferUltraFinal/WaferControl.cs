@@ -104,6 +104,7 @@ namespace WaferUltraFinal
 
         private Vector _offset = new Vector(0, 0);
         private readonly HashSet<Die> _selected = new HashSet<Die>();
+        private List<Die> _hookedDies = new List<Die>();
         private bool _selecting = false;
         private bool _dragging = false;
         private Point _selectStart;
@@ -130,6 +131,7 @@ namespace WaferUltraFinal
                 newCol.CollectionChanged += wc.OnDiesCollectionChanged;
                 foreach (var die in newCol)
                     die.PropertyChanged += wc.OnDieChanged;
+                wc._hookedDies = newCol.ToList();
             }
 
             wc.RebuildBuffer();
@@ -146,6 +148,15 @@ namespace WaferUltraFinal
         /// </summary>
         private void OnDiesCollectionChanged(object s, NotifyCollectionChangedEventArgs e)
         {
+            // Clear raises Reset without OldItems, so the dies hooked before it are released and
+            // dropped from the selection here.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+                foreach (Die d in _hookedDies)
+                {
+                    d.PropertyChanged -= OnDieChanged;
+                    _selected.Remove(d);
+                }
+
             if (e.NewItems != null)
                 foreach (Die d in e.NewItems)
                     d.PropertyChanged += OnDieChanged;
@@ -159,6 +170,7 @@ namespace WaferUltraFinal
                     _selected.Remove(d);
                 }
 
+            _hookedDies = Dies.ToList();
             RebuildBuffer();
         }
 
@@ -208,10 +220,10 @@ namespace WaferUltraFinal
                 foreach (var die in Dies)
                 {
                     Brush b = die.Brush;
-                    // Freezing a brush from a die makes it read-only for all later use. Built-in
-                    // brushes such as Brushes.Green are already frozen.
+                    // A frozen copy is drawn, so the die's own brush stays free to change. Built-in
+                    // brushes such as Brushes.Green are already frozen and are used as they are.
                     if (b != null && b.CanFreeze)
-                        b.Freeze();
+                        b = (Brush)b.GetAsFrozen();
 
                     // Each cell is 0.5 smaller than DieSize so a thin gap shows between
                     // neighbouring dies. With DieSize 6 a die at (2, -1) covers x 162 to 167.5 and
