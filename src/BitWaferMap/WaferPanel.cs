@@ -78,7 +78,7 @@ namespace BitWaferMap
         {
             _renderHandler = OnRendering;
             // Rendering is a static event. It is joined on every Loaded and left on Unloaded, so it
-            // never keeps the panel alive and drawing starts again when the panel is shown again.
+            // never keeps the panel alive, and drawing resumes when the panel is loaded again.
             Loaded += (s, e) => CompositionTarget.Rendering += _renderHandler;
             Unloaded += (s, e) => CompositionTarget.Rendering -= _renderHandler;
             RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
