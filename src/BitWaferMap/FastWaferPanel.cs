@@ -32,7 +32,7 @@ public class FastWaferPanel : FrameworkElement
     private DrawingVisual _waferVisual;
     private DrawingVisual _selectionVisual;
     private DrawingVisual _overlayVisual;
-    private DrawingVisual _other;
+    private DrawingVisual _binStatsVisual;
 
     private DateTime _lastRenderTime;
     private const double TargetFrameTimeMs = 11.11111111111111;
@@ -63,13 +63,13 @@ public class FastWaferPanel : FrameworkElement
         _selectionVisual = new DrawingVisual();
         _blinkVisual = new DrawingVisual();
         _overlayVisual = new DrawingVisual();
-        _other = new DrawingVisual();
+        _binStatsVisual = new DrawingVisual();
 
         _visuals.Add(_waferVisual);
         _visuals.Add(_selectionVisual);
         _visuals.Add(_blinkVisual);
         _visuals.Add(_overlayVisual);
-        _visuals.Add(_other);
+        _visuals.Add(_binStatsVisual);
 
         Focusable = true;
         ClipToBounds = true;
@@ -242,7 +242,7 @@ public class FastWaferPanel : FrameworkElement
 
     private void RenderBinStats()
     {
-        using var dc = _other.RenderOpen();
+        using var dc = _binStatsVisual.RenderOpen();
         if (BinStats != null && BinStats.Any())
         {
             // 统计消息区域起点
@@ -602,8 +602,8 @@ public class FastWaferPanel : FrameworkElement
     static FastWaferPanel()
     {
         // Initialize the pen once (these are shared resources)
-        pen.Freeze();
-        fill.Freeze();
+        _selectionPen.Freeze();
+        _selectionFill.Freeze();
         black.Freeze();
         magenta.Freeze();
         _cachedBorderPen.Freeze(); // Freeze to improve performance
@@ -631,8 +631,8 @@ public class FastWaferPanel : FrameworkElement
     private static Pen? _cachedSelectPen;
     private static Pen? _cachedDashPen;
     private static double _lastSelectPenWidth = -1;
-    private static Pen pen = new Pen(Brushes.DodgerBlue, 1);
-    private static SolidColorBrush fill = new SolidColorBrush(Color.FromArgb(60, 0, 120, 215));
+    private static Pen _selectionPen = new Pen(Brushes.DodgerBlue, 1);
+    private static SolidColorBrush _selectionFill = new SolidColorBrush(Color.FromArgb(60, 0, 120, 215));
     private static SolidColorBrush black = Brushes.Black;
     private static SolidColorBrush magenta = Brushes.DarkMagenta;
 
@@ -890,13 +890,13 @@ public class FastWaferPanel : FrameworkElement
 
     private void RenderWafer()
     {
-        var sw = DateTime.Now;
+        var start = DateTime.Now;
         if (UseFlashModel)
         {
             this.StartBackgroundRender();
             // In flash mode this measures only the time to start the task, not the time to produce
             // the bitmap.
-            this.renderTime = (DateTime.Now - sw).TotalMilliseconds;
+            this.renderTime = (DateTime.Now - start).TotalMilliseconds;
             return;
         }
 
@@ -1033,7 +1033,7 @@ public class FastWaferPanel : FrameworkElement
 
         // The time is measured before Pop, and covers building the drawing, not WPF's own
         // rasterization.
-        renderTime = (DateTime.Now - sw).TotalMilliseconds;
+        renderTime = (DateTime.Now - start).TotalMilliseconds;
         dc.Pop();
         IsDrawing = false;
     }
@@ -1084,7 +1084,7 @@ public class FastWaferPanel : FrameworkElement
         dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, ActualWidth, ActualHeight));
         if (_isSelecting && !_selectionRect.IsEmpty)
         {
-            dc.DrawRectangle(fill, pen, _selectionRect);
+            dc.DrawRectangle(_selectionFill, _selectionPen, _selectionRect);
         }
     }
 
@@ -1569,13 +1569,13 @@ public class FastWaferPanel : FrameworkElement
         // 我们需要按 x 和 y 的数值排序以得到包含范围
         int minX = (int)Math.Min(topLeftLog.X, bottomRightLog.X);
         int minY = (int)Math.Min(topLeftLog.Y, bottomRightLog.Y);
-        // These are counts, not maximum values: the span between corner cells plus one. For
-        // example, corners at x 3 and x 5 give Width 3.
-        int maxX = (int)Math.Abs(bottomRightLog.X - topLeftLog.X) + 1;
-        int maxY = (int)Math.Abs(bottomRightLog.Y - topLeftLog.Y) + 1;
+        // The span between corner cells plus one. For example, corners at x 3 and x 5 give
+        // Width 3.
+        int width = (int)Math.Abs(bottomRightLog.X - topLeftLog.X) + 1;
+        int height = (int)Math.Abs(bottomRightLog.Y - topLeftLog.Y) + 1;
 
         // 返回逻辑矩形
-        return new IntRect(minX, minY, maxX, maxY);
+        return new IntRect(minX, minY, width, height);
     }
 
 
@@ -1628,10 +1628,10 @@ public class FastWaferPanel : FrameworkElement
 
         // The items are built once. If the centring item is already there, the existing menu is
         // just reopened.
-        bool searchFlag = menu.Items.Cast<object>()
+        bool menuBuilt = menu.Items.Cast<object>()
             .OfType<MenuItem>()
             .Any(item => item.Header?.ToString() == "居中显示");
-        if (searchFlag)
+        if (menuBuilt)
         {
             menu.PlacementTarget = this;
             menu.IsOpen = true;
@@ -1692,12 +1692,12 @@ public class FastWaferPanel : FrameworkElement
                         {
                             // These are coordinate probes only. SetSelectedDies swaps them for the
                             // matching dies in Dies and drops any that are missing.
-                            var existingDie = new DieInfo
+                            var probe = new DieInfo
                             {
                                 X = first.X + c,
                                 Y = first.Y + r
                             };
-                            newDies.Add(existingDie);
+                            newDies.Add(probe);
                         }
                     }
                 }
