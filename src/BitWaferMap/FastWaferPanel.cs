@@ -35,7 +35,7 @@ public class FastWaferPanel : FrameworkElement
     private DrawingVisual _binStatsVisual;
 
     private DateTime _lastRenderTime;
-    private const double TargetFrameTimeMs = 11.11111111111111;
+    private const double TargetFrameTimeMs = 1000.0 / 90;
 
     private readonly HashSet<(int x, int y)> _blinkingDies = new();
     private bool _blinkOn = true;
@@ -426,14 +426,14 @@ public class FastWaferPanel : FrameworkElement
             nameof(DieWidth),
             typeof(double),
             typeof(FastWaferPanel),
-            new PropertyMetadata(12.0, OnDieSizeChanged));
+            new PropertyMetadata(DieInfo.DefaultDieSize, OnDieSizeChanged));
 
     public static readonly DependencyProperty DieHeightProperty =
         DependencyProperty.Register(
             nameof(DieHeight),
             typeof(double),
             typeof(FastWaferPanel),
-            new PropertyMetadata(12.0, OnDieSizeChanged));
+            new PropertyMetadata(DieInfo.DefaultDieSize, OnDieSizeChanged));
 
     public static readonly DependencyProperty DoubleClickCommandProperty =
         DependencyProperty.Register(
@@ -720,7 +720,7 @@ public class FastWaferPanel : FrameworkElement
                             break;
 
                         case 2:
-                            brush = p.DieColors?.Resolve(die.Status) ?? BinColorExtensions.ToBrush(($"{die.Status}"));
+                            brush = p.DieColors?.Resolve(die.Status) ?? BinColorExtensions.ToBrush($"{die.Status}");
                             break;
 
                         default:
@@ -838,7 +838,7 @@ public class FastWaferPanel : FrameworkElement
         param.DrawText = param.Scale > param.DisplayScale && screenW > 30;
         // Font size is DieWidth capped at 24. For example, DieWidth 12 gives 12 pt, and DieWidth
         // 40 gives 24 pt.
-        param.FontSize = param.DrawText ? Math.Min(DieWidth / 1.0, 24) : 0;
+        param.FontSize = param.DrawText ? Math.Min(DieWidth, 24) : 0;
 
         Task.Run(() =>
         {
@@ -994,7 +994,7 @@ public class FastWaferPanel : FrameworkElement
                     fill = StatisticsModel switch
                     {
                         1 => die.BinCode.ToBrush(),
-                        2 => ($"{die.Status}").ToBrush(),
+                        2 => $"{die.Status}".ToBrush(),
                         _ => die.BinCode.ToBrush()
                     };
                     fill.Freeze();
@@ -1628,7 +1628,7 @@ public class FastWaferPanel : FrameworkElement
 
         // The items are built once. If the centring item is already there, the existing menu is
         // just reopened.
-        bool menuBuilt = menu.Items.Cast<object>()
+        bool menuBuilt = menu.Items
             .OfType<MenuItem>()
             .Any(item => item.Header?.ToString() == "居中显示");
         if (menuBuilt)
