@@ -625,7 +625,7 @@ public class FastWaferPanel : FrameworkElement
         public DieColorMap DieColors;
     }
 
-    // 颜色字典
+    // 文本缓存与共享画笔
     private static readonly Dictionary<(string, double), FormattedText> _textCache = new();
     private static readonly Pen _cachedBorderPen = new(Brushes.DarkSlateBlue, 5);
     private static Pen? _cachedSelectPen;
@@ -745,7 +745,7 @@ public class FastWaferPanel : FrameworkElement
                 {
                     Color highlight = Colors.Yellow;
 
-                    // ✅ 1像素高亮边框（快）
+                    // 1像素高亮边框
                     bitmap.DrawRectangle(sx, sy, sx + sw, sy + sh, highlight);
                 }
 
@@ -1183,7 +1183,7 @@ public class FastWaferPanel : FrameworkElement
             {
                 _isDoubleClickHandled = true;
 
-                // 使用你现有的坐标转换方法
+                // 像素坐标转换为逻辑坐标
                 var posPixel = e.GetPosition(this);
                 var logic = PixelToLogic(posPixel);
 
@@ -1191,7 +1191,7 @@ public class FastWaferPanel : FrameworkElement
                 var die = Dies?.FirstOrDefault(d => d.X == (int)logic.X && d.Y == (int)logic.Y);
                 if (die != null)
                 {
-                    // 双击也视为一次选择（可选）
+                    // 双击也视为一次选择
                     if ((Keyboard.Modifiers & ModifierKeys.Control) == 0)
                     {
                         _selected.Clear();
@@ -1202,7 +1202,7 @@ public class FastWaferPanel : FrameworkElement
                     // 先触发事件（XAML 绑定或其他监听者会收到）
                     DieDoubleClicked?.Invoke(this, die);
 
-                    // 如果绑定了 ICommand，则同步执行（确保行为与你预期一致）
+                    // 如果绑定了 ICommand，则同步执行
                     if (DoubleClickCommand != null)
                     {
                         // An explicit command parameter takes precedence over the clicked die.
@@ -1638,8 +1638,6 @@ public class FastWaferPanel : FrameworkElement
             return;
         }
 
-        // 👇 示例菜单项
-
         var centerItem = new MenuItem { Header = "居中显示" };
         centerItem.Icon = new TextBlock
         {
@@ -1733,7 +1731,7 @@ public class FastWaferPanel : FrameworkElement
         if (ContextMenu == null) ContextMenu = menu;
     }
 
-    // ------------------ API: selection manipulation & color & export import ------------------
+    // ------------------ API: selection ------------------
 
     public IReadOnlyCollection<IDieInfo> GetSelectedDies() => _selected.ToArray();
 
