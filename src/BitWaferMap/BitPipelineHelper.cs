@@ -168,13 +168,11 @@ namespace BitWaferMap
                     ct.ThrowIfCancellationRequested();
 
                     // 尝试连接到内存映射文件
-                    var localContext = context;
                     // OpenExisting throws FileNotFoundException until the producer creates the
                     // map; that case is retried quietly.
-                    var mmf = await Task.Run(() => 
-                        MemoryMappedFile.OpenExisting(localContext.MapName), ct);
+                    context.Mmf = await Task.Run(() => 
+                        MemoryMappedFile.OpenExisting(context.MapName), ct);
 
-                    context.Mmf = mmf;
                     // The view covers the whole mapping, so Capacity limits the buffer-range check
                     // in the render tick.
                     context.Accessor = context.Mmf.CreateViewAccessor();
@@ -190,7 +188,7 @@ namespace BitWaferMap
                 {
                     // 此时内存映射文件可能已经被关闭,无需处理
                 }
-                catch (UnauthorizedAccessException ex)
+                catch (UnauthorizedAccessException)
                 {
                     await ReportErrorAsync(context.ImageViewer, "内存映射文件访问被拒绝");
                     // An access-denied error is not retried; the context is then cleaned up and
@@ -583,7 +581,7 @@ namespace BitWaferMap
             }
             
             context.Accessor = null;
-            context.Mmf = null!;
+            context.Mmf = null;
             context.IsConnected = false;
         }
 
