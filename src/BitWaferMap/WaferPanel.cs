@@ -40,7 +40,7 @@ namespace BitWaferMap
         /// <summary>
         /// SelectedDies is read-only to callers, so it can only be set through the private key.
         /// </summary>
-        private static void OnSelectedDiesChanged(WaferPanel panel, IReadOnlyList<IDieInfo> dies)
+        private static void SetSelectedDies(WaferPanel panel, IReadOnlyList<IDieInfo> dies)
             => panel.SetValue(SelectedDiesPropertyKey, dies);
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace BitWaferMap
 
         private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            var list = Dies?.Cast<IDieInfo>().ToList();
+            var list = Dies?.ToList();
             // A null or empty collection returns early and keeps the previous bitmap and offsets.
             if (list == null || list.Count == 0)
                 return;
@@ -318,31 +318,31 @@ namespace BitWaferMap
             // laid out.
             Matrix invM = _viewMatrix;
             invM.Invert();
-            Point screenTL = invM.Transform(new Point(_selectRectScreen.Left, _selectRectScreen.Top));
-            Point screenBR = invM.Transform(new Point(_selectRectScreen.Right, _selectRectScreen.Bottom));
-            var wafer = new Rect(screenTL, screenBR);
+            Point topLeft = invM.Transform(new Point(_selectRectScreen.Left, _selectRectScreen.Top));
+            Point bottomRight = invM.Transform(new Point(_selectRectScreen.Right, _selectRectScreen.Bottom));
+            var box = new Rect(topLeft, bottomRight);
 
             // Each box selection replaces the previous one instead of adding to it.
             _selectedSet.Clear();
             // With Dies set to null the old bitmap stays on screen, and the box selects nothing.
-            foreach (var die in Dies?.Cast<IDieInfo>() ?? Enumerable.Empty<IDieInfo>())
+            foreach (var die in Dies ?? Enumerable.Empty<IDieInfo>())
             {
                 // This is the cell's center in bitmap pixels. The rectangle built from it is the
                 // cell itself, so any overlap with the box selects the die, not just a covered
                 // center. With size 10 and X + offset 2, the cell spans 20 to 30.
                 double cx = (die.X + _offsetX) * _diePixelSize + _diePixelSize / 2.0;
                 double cy = (die.Y + _offsetY) * _diePixelSize + _diePixelSize / 2.0;
-                if (new Rect(cx - _diePixelSize/2.0, cy - _diePixelSize/2.0, _diePixelSize, _diePixelSize).IntersectsWith(wafer))
+                if (new Rect(cx - _diePixelSize/2.0, cy - _diePixelSize/2.0, _diePixelSize, _diePixelSize).IntersectsWith(box))
                     _selectedSet.Add(die);
             }
-            OnSelectedDiesChanged(this, _selectedSet.ToList());
+            SetSelectedDies(this, _selectedSet.ToList());
             OnSelectionChanged();
         }
 
         private void ClearSelection()
         {
             _selectedSet.Clear();
-            OnSelectedDiesChanged(this, Array.Empty<IDieInfo>());
+            SetSelectedDies(this, Array.Empty<IDieInfo>());
             OnSelectionChanged();
         }
 
