@@ -202,9 +202,9 @@ namespace WaferUltraFinal
                 PixelFormats.Pbgra32);
 
             // Half of BmpSize, the world origin used for die positions. RenderSelection,
-            // UpdateSelectionFromRect and GetDieAtScreenPoint use the same 150 and must match it.
-            double offsetX = 150;  // 300/2
-            double offsetY = 150;
+            // UpdateSelectionFromRect and GetDieAtScreenPoint use the same origin.
+            double offsetX = BmpSize / 2;
+            double offsetY = BmpSize / 2;
 
             // The background, the dies and the grid are drawn into a visual that is then rendered
             // into _waferBmp; RenderWafer draws that bitmap with the current zoom and pan.
@@ -347,13 +347,13 @@ namespace WaferUltraFinal
                 highlightBrush.Freeze();
                 highlightPen.Freeze();
 
-                double cx = 150;
-                double cy = 150;
+                double cx = BmpSize / 2;
+                double cy = BmpSize / 2;
 
                 foreach (var die in _selected)
                 {
                     // Same mapping as WorldToScreen, applied to the die's world rectangle offset
-                    // by the 150 origin.
+                    // by the BmpSize / 2 origin.
                     Rect r = new Rect(
                         (cx + die.X * DieSize) * _scale + _offset.X,
                         (cy + die.Y * DieSize) * _scale + _offset.Y,
@@ -472,7 +472,7 @@ namespace WaferUltraFinal
                 {
                     // Pan works in screen pixels, so the offset moves by the raw mouse delta
                     // whatever the zoom is.
-                    Vector delta = (Vector)(e.GetPosition(this) - _lastDragPoint);
+                    Vector delta = e.GetPosition(this) - _lastDragPoint;
                     _offset += delta;
                     _lastDragPoint = e.GetPosition(this);
                     RenderAll();
@@ -561,8 +561,8 @@ namespace WaferUltraFinal
                 ScreenToWorld(_selectRect.TopLeft),
                 ScreenToWorld(_selectRect.BottomRight));
 
-            double cx = 150;
-            double cy = 150;
+            double cx = BmpSize / 2;
+            double cy = BmpSize / 2;
 
             if ((Keyboard.Modifiers & ModifierKeys.Shift) != ModifierKeys.Shift)
             {
@@ -590,8 +590,8 @@ namespace WaferUltraFinal
             if (Dies == null) return null;
 
             Point worldPoint = ScreenToWorld(screenPoint);
-            double cx = 150;
-            double cy = 150;
+            double cx = BmpSize / 2;
+            double cy = BmpSize / 2;
 
             // Floor, not truncation, gives the right cell for negative indices. World x 147 with
             // DieSize 6 gives floor(-0.5) = -1.
