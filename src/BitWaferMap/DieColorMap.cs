@@ -69,7 +69,7 @@ namespace BitWaferMap
             RebuildLut();
         }
 
-        #region 公开解析法
+        #region 公开解析方法
 
         /// <summary>
         ///  按 DieStatus 枚举值查找颜色
@@ -115,7 +115,7 @@ namespace BitWaferMap
 
         #endregion
 
-        #region LUT 构建装置
+        #region LUT 构建
 
         /// <summary>  重建颜色查找表  </summary>
         private void RebuildLut()
@@ -193,7 +193,7 @@ namespace BitWaferMap
 
         #endregion
 
-        #region 字母解析员
+        #region 字母解析
 
         /// <summary>  字母解析：A~Z → 1~26，多个字母按 26 进制累加（同 Excel 列名）</summary>
         public static bool TryParseLetter(string value, out int result)

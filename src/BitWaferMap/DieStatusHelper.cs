@@ -16,7 +16,7 @@ namespace BitWaferMap
             new Random(Guid.NewGuid().GetHashCode()));
 
         /// <summary>
-        /// 产生一个随机 BIN 码（1~63），不对映 DieStatus
+        /// 产生一个随机 BIN 码（1~63），不对应 DieStatus
         /// </summary>
         public static int NextBin()
         {
@@ -70,7 +70,7 @@ namespace BitWaferMap
         }
 
         /// <summary>
-        /// 根据权重策略随机生成一个 DieStatus（FromSigma 的便民方法）
+        /// 根据权重策略随机生成一个 DieStatus（FromSigma 的便捷方法）
         /// </summary>
         public static DieStatus Random()
         {

@@ -192,7 +192,7 @@ namespace BitWaferMap
                     if (r.RectInfo is null || _scale < ShowInfo)
                         continue;
 
-                    var text = new FormattedText(r?.RectInfo, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Consolas"), 14.0, r.ColorCode, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+                    var text = new FormattedText(r.RectInfo, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Consolas"), 14.0, r.ColorCode, VisualTreeHelper.GetDpi(this).PixelsPerDip);
                     dc.DrawText(text, sp);
                 }
             }
